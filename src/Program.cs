@@ -227,13 +227,21 @@ namespace BinaryExtractor
                             File.WriteAllText(csv_fileName, csv_output_data.ToString());
 
                             //save adjusted depth as .png file.
-                            Bitmap bmp = new Bitmap(640, 480, PixelFormat.Format16bppRgb555);
+                            //libgdiplus has no 16bpp formats: widen each 5-5-5 channel to 8 bits as GDI+ does.
+                            var widened_pixel = new int[frame.RawData.Length];
+                            for (int i = 0; i < widened_pixel.Length; i++)
+                            {
+                                int r = (adjusted_pixel[i] >> 10) & 31, g = (adjusted_pixel[i] >> 5) & 31, b = adjusted_pixel[i] & 31;
+                                widened_pixel[i] = (r << 3 | r >> 2) << 16 | (g << 3 | g >> 2) << 8 | (b << 3 | b >> 2);
+                            }
+
+                            Bitmap bmp = new Bitmap(640, 480, PixelFormat.Format32bppRgb);
 
                             var bmpData = bmp.LockBits(new Rectangle(new Point(0, 0), new Size(640, 480)), ImageLockMode.WriteOnly, bmp.PixelFormat);
 
                             IntPtr ptr = bmpData.Scan0;
 
-                            Marshal.Copy(adjusted_pixel, 0, ptr, frame.RawData.Length);
+                            Marshal.Copy(widened_pixel, 0, ptr, frame.RawData.Length);
 
                             bmp.UnlockBits(bmpData);
 
