@@ -5,7 +5,10 @@ using System.Reflection;
 using System.Linq;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Text;
+using SuperBlade.AudioQueueAppender;
+using SuperBlade.FaceTrackingQueueAppender;
 using SuperBlade.PictureQueueAppender;
+using SuperBlade.WindowQueueAppender;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -16,8 +19,8 @@ namespace BinaryExtractor.Tests
     {
         static readonly DateTime Start = new DateTime(2026, 1, 2, 3, 4, 5, 678);
 
-        // Writes the frames, and the D2C table if given, into a new folder and runs the program's entry point there.
-        static string Run(string table, string[] args, params object[] frames)
+        // Writes the frames, less the last cut bytes, and the D2C table if given, into a new folder and runs the program's entry point there.
+        static string Run(string table, string[] args, int cut, params object[] frames)
         {
             var folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
             Directory.CreateDirectory(folder);
@@ -32,6 +35,7 @@ namespace BinaryExtractor.Tests
                 {
                     formatter.Serialize(stream, frame);
                 }
+                stream.SetLength(stream.Length - cut);
             }
             Environment.CurrentDirectory = folder;
             Assembly.Load("BinaryExtractor").EntryPoint.Invoke(null, new object[] { args });
@@ -52,7 +56,7 @@ namespace BinaryExtractor.Tests
         public void PictureFramesBecomePngsAndTimes()
         {
             var frames = new[] { Picture(0), Picture(1) };
-            var folder = Run(null, new[] { "rec.bin" }, frames);
+            var folder = Run(null, new[] { "rec.bin" }, 0, frames);
 
             var names = new[] { "2026-01-02_03-04-05-678_500.png", "2026-01-02_03-04-05-718_501.png" };
             for (int n = 0; n < frames.Length; n++)
@@ -87,7 +91,7 @@ namespace BinaryExtractor.Tests
             }
             frame.RawData[10 + 20 * 640] = 0x5546; // 5-5-5 colour 21, 10, 6
 
-            var folder = Run(table.ToString(), new[] { "rec.bin" }, frame);
+            var folder = Run(table.ToString(), new[] { "rec.bin" }, 0, frame);
 
             var csv = File.ReadAllLines(Path.Combine(folder, "AdjustedDepthData", "2026-01-02_03-04-05-678_7_adjust.csv")).Select(line => line.Split(',')).ToArray();
             Assert.Equal(480, csv.Length);
@@ -101,6 +105,79 @@ namespace BinaryExtractor.Tests
                 var color = bmp.GetPixel(13, 22);
                 Assert.Equal(new[] { 173, 82, 49 }, new int[] { color.R, color.G, color.B });
             }
+        }
+    
+        [Fact]
+        public void FacePointsAndTimesAreListed()
+        {
+            var frames = new[]
+            {
+                new FaceTrackingFrame { Time = Start, rawTimestamp = 11, data = new[] { new FacePoint { X = 1.5f, Y = -2, Z = 3 }, new FacePoint { X = 4, Y = 5, Z = 6.25f } } },
+                new FaceTrackingFrame { Time = Start.AddSeconds(1), rawTimestamp = 12, data = new[] { new FacePoint { X = 7, Y = 8, Z = 9 } } }
+            };
+            var folder = Run(null, new[] { "rec.bin" }, 0, frames);
+
+            Assert.Equal(new[] { "2026-01-02_03-04-05-678 0 1.5 -2 3", "2026-01-02_03-04-05-678 1 4 5 6.25", "2026-01-02_03-04-06-678 0 7 8 9" }, File.ReadAllLines(Path.Combine(folder, "3DData.txt")));
+            Assert.Equal(new[] { "2026-01-02_03-04-05-678 11", "2026-01-02_03-04-06-678 12" }, File.ReadAllLines(Path.Combine(folder, "_JustRecordtheTime_3D.txt")));
+        }
+
+        [Fact]
+        public void AudioFramesBecomeOneWavInIndexOrder()
+        {
+            var folder = Run(null, new[] { "rec.bin" }, 0,
+                new AudioFrame { Index = 1, Time = Start.AddMilliseconds(100), RawData = new byte[] { 3, 4, 5, 6 } },
+                new AudioFrame { Index = 2, Time = Start.AddMilliseconds(200), RawData = new byte[] { 7, 8 } },
+                new AudioFrame { Index = 0, Time = Start, RawData = new byte[] { 1, 2 } });
+
+            var wav = File.ReadAllBytes(Path.Combine(folder, "2026-01-02_03-04-05-678.wav"));
+            Assert.Equal("RIFF", Encoding.ASCII.GetString(wav, 0, 4));
+            Assert.Equal(1, BitConverter.ToInt16(wav, 22));
+            Assert.Equal(16000, BitConverter.ToInt32(wav, 24));
+            Assert.Equal(16, BitConverter.ToInt16(wav, 34));
+            Assert.Equal("data", Encoding.ASCII.GetString(wav, 38, 4));
+            Assert.Equal(8, BitConverter.ToInt32(wav, 42));
+            Assert.Equal(new byte[] { 1, 2, 3, 4, 5, 6, 7, 8 }, wav.Skip(46));
+        }
+
+        [Fact]
+        public void WordSegmentsArePairedByTime()
+        {
+            var folder = Run(null, new[] { "rec.bin" }, 0,
+                new WordSegmentFrame { Time = Start.AddSeconds(2), timing = WordSegmentFrame.Timing.BEGINAT, word = "world" },
+                new WordSegmentFrame { Time = Start, timing = WordSegmentFrame.Timing.BEGINAT, word = "hello", ok = true },
+                new WordSegmentFrame { Time = Start.AddSeconds(1), timing = WordSegmentFrame.Timing.ENDAT, word = "hello", ok = true },
+                new WordSegmentFrame { Time = Start.AddSeconds(3), timing = WordSegmentFrame.Timing.ENDAT, word = "world" });
+
+            Assert.Equal(new[] { "hello 2026-01-02_03-04-05-678 2026-01-02_03-04-06-678 True ", "world 2026-01-02_03-04-07-678 2026-01-02_03-04-08-678 False " }, File.ReadAllLines(Path.Combine(folder, "_CheckItOut.txt")));
+        }
+
+        // The rules the jobs rest on.
+
+        [Fact]
+        public void WithNoD2CTableDepthFramesWriteNothing()
+        {
+            var folder = Run(null, new[] { "rec.bin" }, 0, new DepthFrame { Time = Start, RawTimestamp = 7, RawData = new short[640 * 480] }, Picture(0));
+
+            Assert.Empty(Directory.GetFiles(Path.Combine(folder, "AdjustedDepthData")));
+            Assert.Empty(Directory.GetFiles(Path.Combine(folder, "AdjustedDepthImages")));
+            Assert.Single(Directory.GetFiles(Path.Combine(folder, "RGBImages")));
+        }
+
+        [Fact]
+        public void WithNoArgumentOutputBinIsRead()
+        {
+            var folder = Run(null, new string[0], 0, Picture(0));
+
+            Assert.Equal(new[] { "2026-01-02_03-04-05-678 500" }, File.ReadAllLines(Path.Combine(folder, "_JustRecordtheTime_pic.txt")));
+        }
+
+        [Fact]
+        public void FramesBeforeACutShortOneAreWritten()
+        {
+            var folder = Run(null, new[] { "rec.bin" }, 100, Picture(0), Picture(1));
+
+            Assert.Equal(new[] { "2026-01-02_03-04-05-678 500" }, File.ReadAllLines(Path.Combine(folder, "_JustRecordtheTime_pic.txt")));
+            Assert.Single(Directory.GetFiles(Path.Combine(folder, "RGBImages")));
         }
     }
 }
