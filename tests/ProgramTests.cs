@@ -1,8 +1,8 @@
 using System;
 using System.Drawing;
 using System.IO;
-using System.Reflection;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Text;
 using SuperBlade.AudioQueueAppender;
@@ -74,7 +74,7 @@ namespace BinaryExtractor.Tests
             }
             Assert.Equal(new[] { "2026-01-02_03-04-05-678 500", "2026-01-02_03-04-05-718 501" }, File.ReadAllLines(Path.Combine(folder, "_JustRecordtheTime_pic.txt")));
         }
-    
+
         [Fact]
         public void DepthFramesAreMovedThroughTheD2CTable()
         {
@@ -106,7 +106,7 @@ namespace BinaryExtractor.Tests
                 Assert.Equal(new[] { 173, 82, 49 }, new int[] { color.R, color.G, color.B });
             }
         }
-    
+
         [Fact]
         public void FacePointsAndTimesAreListed()
         {
