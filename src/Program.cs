@@ -39,7 +39,7 @@ namespace BinaryExtractor
                 {
                     //RIFF header
                     WriteString(memStream, "RIFF");
-                    binWriter.Write(dataLength + cbFormat + 4); //File size - 8
+                    binWriter.Write(dataLength + cbFormat + 20); //File size - 8
                     WriteString(memStream, "WAVE");
                     WriteString(memStream, "fmt ");
                     binWriter.Write(cbFormat);
@@ -133,12 +133,12 @@ namespace BinaryExtractor
             using (var fileStream = new FileStream(bin_file, FileMode.Open))
             {
                 var binaryFormatter = new BinaryFormatter();
-                var StreamOut = new StreamWriter("3DData.txt", false, System.Text.Encoding.UTF8);
+                using var StreamOut = new StreamWriter("3DData.txt", false, System.Text.Encoding.UTF8);
                 List<WordSegmentFrame> Checker = new List<WordSegmentFrame> { };
-                var CheckItOut = new StreamWriter("_CheckItOut.txt", false, System.Text.Encoding.UTF8);
+                using var CheckItOut = new StreamWriter("_CheckItOut.txt", false, System.Text.Encoding.UTF8);
                 List<AudioFrame> AudioFrameMapper = new List<AudioFrame> { };
-                var AFO = new StreamWriter("_JustRecordtheTime_pic.txt", false, System.Text.Encoding.UTF8);
-                StreamWriter AFO_JustRecordtheTime_3d = new StreamWriter("_JustRecordtheTime_3D.txt", false, System.Text.Encoding.UTF8);
+                using var AFO = new StreamWriter("_JustRecordtheTime_pic.txt", false, System.Text.Encoding.UTF8);
+                using StreamWriter AFO_JustRecordtheTime_3d = new StreamWriter("_JustRecordtheTime_3D.txt", false, System.Text.Encoding.UTF8);
 
                 while (true)
                 {

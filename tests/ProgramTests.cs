@@ -131,6 +131,7 @@ namespace BinaryExtractor.Tests
 
             var wav = File.ReadAllBytes(Path.Combine(folder, "2026-01-02_03-04-05-678.wav"));
             Assert.Equal("RIFF", Encoding.ASCII.GetString(wav, 0, 4));
+            Assert.Equal(wav.Length - 8, BitConverter.ToInt32(wav, 4));
             Assert.Equal(1, BitConverter.ToInt16(wav, 22));
             Assert.Equal(16000, BitConverter.ToInt32(wav, 24));
             Assert.Equal(16, BitConverter.ToInt16(wav, 34));
@@ -169,6 +170,17 @@ namespace BinaryExtractor.Tests
             var folder = Run(null, new string[0], 0, Picture(0));
 
             Assert.Equal(new[] { "2026-01-02_03-04-05-678 500" }, File.ReadAllLines(Path.Combine(folder, "_JustRecordtheTime_pic.txt")));
+        }
+
+        [Fact]
+        public void LinesBeforeAFrameThatFailsAreKept()
+        {
+            // a 320 x 240 depth frame fails the 640 x 480 remap
+            Assert.Throws<TargetInvocationException>(() => Run("", new[] { "rec.bin" }, 0,
+                new FaceTrackingFrame { Time = Start, rawTimestamp = 11, data = new[] { new FacePoint { X = 1, Y = 2, Z = 3 } } },
+                new DepthFrame { Time = Start, RawTimestamp = 7, RawData = new short[320 * 240] }));
+
+            Assert.Equal(new[] { "2026-01-02_03-04-05-678 0 1 2 3" }, File.ReadAllLines(Path.Combine(Environment.CurrentDirectory, "3DData.txt")));
         }
 
         [Fact]
