@@ -96,9 +96,9 @@ namespace BinaryExtractor
             }
 
             var Matrix = new DepthToColorMatrix.Point[0];
-            string[] CSV_folder = Directory.GetFiles(Environment.CurrentDirectory);
+            string[] folder_files = Directory.GetFiles(Environment.CurrentDirectory);
             string CSV_file = "";
-            foreach (string file in CSV_folder)
+            foreach (string file in folder_files)
             {
                 if (file.IndexOf("D2C") > -1)
                 {
@@ -136,8 +136,8 @@ namespace BinaryExtractor
                 using var StreamOut = new StreamWriter("3DData.txt", false, System.Text.Encoding.UTF8);
                 List<WordSegmentFrame> Checker = new List<WordSegmentFrame> { };
                 using var CheckItOut = new StreamWriter("_CheckItOut.txt", false, System.Text.Encoding.UTF8);
-                List<AudioFrame> AudioFrameMapper = new List<AudioFrame> { };
-                using var AFO = new StreamWriter("_JustRecordtheTime_pic.txt", false, System.Text.Encoding.UTF8);
+                List<AudioFrame> AudioFrames = new List<AudioFrame> { };
+                using var AFO_JustRecordtheTime_pic = new StreamWriter("_JustRecordtheTime_pic.txt", false, System.Text.Encoding.UTF8);
                 using StreamWriter AFO_JustRecordtheTime_3d = new StreamWriter("_JustRecordtheTime_3D.txt", false, System.Text.Encoding.UTF8);
 
                 while (true)
@@ -159,7 +159,7 @@ namespace BinaryExtractor
                     if (entity is AudioFrame)
                     {
                         var frame = (AudioFrame)entity;
-                        AudioFrameMapper.Add(frame);
+                        AudioFrames.Add(frame);
                     }
                     else if (entity is WordSegmentFrame)
                     {
@@ -176,7 +176,7 @@ namespace BinaryExtractor
 
                         var bmpData = bmp.LockBits(new Rectangle(new Point(0, 0), new Size(640, 480)), ImageLockMode.WriteOnly, bmp.PixelFormat);
 
-                        AFO.WriteLine(String.Format("{0} {1}", time, timestamp));
+                        AFO_JustRecordtheTime_pic.WriteLine(String.Format("{0} {1}", time, timestamp));
 
                         IntPtr ptr = bmpData.Scan0;
 
@@ -269,16 +269,16 @@ namespace BinaryExtractor
                     }
                 }
                 StreamOut.Close();
-                AFO.Close();
+                AFO_JustRecordtheTime_pic.Close();
                 AFO_JustRecordtheTime_3d.Close();
 
-                if (AudioFrameMapper.Count != 0)
+                if (AudioFrames.Count != 0)
                 {
                     Console.WriteLine("Contains Audio Frame");
 
-                    var Data = AudioFrameMapper.OrderBy(ele => ele.Index).Select(ele => ele.RawData);
-                    var Lengths = AudioFrameMapper.Select(ele => ele.RawData.Length);
-                    var TimeDate = AudioFrameMapper.OrderBy(ele => ele.Time).Select(ele => ele.Time).First();
+                    var Data = AudioFrames.OrderBy(ele => ele.Index).Select(ele => ele.RawData);
+                    var Lengths = AudioFrames.Select(ele => ele.RawData.Length);
+                    var TimeDate = AudioFrames.OrderBy(ele => ele.Time).Select(ele => ele.Time).First();
                     var AllLength = Lengths.Sum();
                     using (var streamOut = new FileStream(String.Format("{0}.wav", strOfTime(TimeDate)), FileMode.Create))
                     {
@@ -295,12 +295,12 @@ namespace BinaryExtractor
                     Console.WriteLine("Contains Check Results");
 
                     var res = Checker.OrderBy(ele => ele.Time);
-                    foreach (var chuck in res)
+                    foreach (var segment in res)
                     {
-                        if (chuck.timing == WordSegmentFrame.Timing.BEGINAT)
-                            CheckItOut.Write(String.Format("{0} {1} ", chuck.word, strOfTime(chuck.Time)));
+                        if (segment.timing == WordSegmentFrame.Timing.BEGINAT)
+                            CheckItOut.Write(String.Format("{0} {1} ", segment.word, strOfTime(segment.Time)));
                         else
-                            CheckItOut.WriteLine(String.Format("{0} {1} ", strOfTime(chuck.Time), Convert.ToString(chuck.ok)));
+                            CheckItOut.WriteLine(String.Format("{0} {1} ", strOfTime(segment.Time), Convert.ToString(segment.ok)));
                     }
                     CheckItOut.Close();
                 }
