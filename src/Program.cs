@@ -95,7 +95,6 @@ namespace BinaryExtractor
                 Directory.CreateDirectory(depth_csvfolder);
             }
 
-            var Matrix = new DepthToColorMatrix.Point[0];
             string[] folder_files = Directory.GetFiles(Environment.CurrentDirectory);
             string CSV_file = "";
             foreach (string file in folder_files)

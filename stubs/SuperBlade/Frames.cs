@@ -1,20 +1,6 @@
 // Replacement of the recorder's frame types, which can't be had: only the fields that BinaryExtractor reads.
 using System;
 
-namespace SuperBlade
-{
-    [Serializable]
-    public class DepthToColorMatrix
-    {
-        [Serializable]
-        public struct Point
-        {
-            public int X;
-            public int Y;
-        }
-    }
-}
-
 namespace SuperBlade.PictureQueueAppender
 {
     // 640x480 pixels, 4 bytes each: blue, green, red, unused.
