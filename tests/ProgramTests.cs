@@ -152,8 +152,6 @@ namespace BinaryExtractor.Tests
             Assert.Equal(new[] { "hello 2026-01-02_03-04-05-678 2026-01-02_03-04-06-678 True ", "world 2026-01-02_03-04-07-678 2026-01-02_03-04-08-678 False " }, File.ReadAllLines(Path.Combine(folder, "_CheckItOut.txt")));
         }
 
-        // The rules the jobs rest on.
-
         [Fact]
         public void WithNoD2CTableDepthFramesWriteNothing()
         {
